@@ -1,0 +1,3 @@
+namespace ReachQ;
+
+public partial class App : System.Windows.Application { }
