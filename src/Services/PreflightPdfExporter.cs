@@ -1,18 +1,18 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Pdf;
 
 namespace ReachQ.Services;
 
 public static class PreflightPdfExporter
 {
-    private static readonly Color Orange = Color.FromRgb(242, 140, 40);
-    private static readonly Color Ink = Color.FromRgb(26, 34, 43);
-    private static readonly Color Muted = Color.FromRgb(91, 104, 119);
-    private static readonly Color Pale = Color.FromRgb(241, 244, 247);
-    private static readonly Color Red = Color.FromRgb(181, 55, 55);
-    private static readonly Color Green = Color.FromRgb(42, 126, 78);
+    private static readonly Color Orange = new Color(242, 140, 40);
+    private static readonly Color Ink = new Color(26, 34, 43);
+    private static readonly Color Muted = new Color(91, 104, 119);
+    private static readonly Color Pale = new Color(241, 244, 247);
+    private static readonly Color Red = new Color(181, 55, 55);
+    private static readonly Color Green = new Color(42, 126, 78);
 
     public static void Export(
         string path,
@@ -45,7 +45,7 @@ public static class PreflightPdfExporter
             banner.Format.Font.Size = 12;
             banner.Format.Font.Bold = true;
             banner.Format.Font.Color = Red;
-            banner.Format.Shading.Color = Color.FromRgb(255, 235, 235);
+            banner.Format.Shading.Color = new Color(255, 235, 235);
             banner.Format.SpaceAfter = Unit.FromPoint(10);
         }
 
@@ -139,7 +139,7 @@ public static class PreflightPdfExporter
     {
         var table = section.AddTable();
         table.Borders.Width = Unit.FromPoint(0.6);
-        table.Borders.Color = Color.FromRgb(205, 211, 218);
+        table.Borders.Color = new Color(205, 211, 218);
         // Three 5.7 cm columns fill the 17.1 cm text width left by A4's 21 cm minus two 1.65 cm
         // margins.
         table.AddColumn(Unit.FromCentimeter(5.7));
@@ -156,7 +156,7 @@ public static class PreflightPdfExporter
     private static void AddSummaryCell(Cell cell, string label, string value, Color color)
     {
         cell.Shading.Color = Pale;
-        cell.VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Top;
+        cell.VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Top;
         cell.Format.LeftIndent = Unit.FromPoint(6);
         cell.Format.RightIndent = Unit.FromPoint(6);
         var eyebrow = cell.AddParagraph(label);
@@ -283,7 +283,7 @@ public static class PreflightPdfExporter
             var key = priority + " · " + action;
             var table = section.AddTable();
             table.Borders.Width = Unit.FromPoint(0.6);
-            table.Borders.Color = Color.FromRgb(210, 216, 223);
+            table.Borders.Color = new Color(210, 216, 223);
             // 1 cm plus 16.1 cm again matches the 17.1 cm text width.
             table.AddColumn(Unit.FromCentimeter(1));
             table.AddColumn(Unit.FromCentimeter(16.1));
@@ -291,7 +291,7 @@ public static class PreflightPdfExporter
             row.TopPadding = Unit.FromPoint(7);
             row.BottomPadding = Unit.FromPoint(7);
             row.Cells[0].Shading.Color = Pale;
-            row.Cells[0].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Top;
+            row.Cells[0].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Top;
             var checkbox = row.Cells[0].AddParagraph(completed.Contains(key) ? "[X]" : "[ ]");
             checkbox.Format.Font.Bold = true;
             checkbox.Format.Font.Size = 12;
@@ -378,7 +378,7 @@ public static class PreflightPdfExporter
     {
         "PRIORITÄT 1" => Red,
         "PRIORITÄT 2" => Orange,
-        "PRIORITÄT 3" => Color.FromRgb(164, 112, 38),
+        "PRIORITÄT 3" => new Color(164, 112, 38),
         _ => Green
     };
 }
