@@ -729,8 +729,7 @@ public partial class MainWindow : Window
         // bound is 110 %. Example: 4:00 gives 03:24 to 04:24.
         var lower = TimeSpan.FromSeconds(Math.Max(15, referenceDuration.TotalSeconds * 0.85));
         var upper = TimeSpan.FromSeconds(referenceDuration.TotalSeconds * 1.10);
-        // The mm:ss format drops hours, so references of an hour or more would wrap around.
-        return $"{lower:mm\\:ss} bis {upper:mm\\:ss} Minuten";
+        return $"{(int)lower.TotalMinutes:00}:{lower.Seconds:00} bis {(int)upper.TotalMinutes:00}:{upper.Seconds:00} Minuten";
     }
     private static void AddTrackedProject(List<MarketingProjectState> projects, IReadOnlyList<MarketingProjectState> previous, string role, int priority, VideoMetric? video)
     {
