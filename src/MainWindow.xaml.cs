@@ -112,6 +112,7 @@ public partial class MainWindow : Window
             _videoView = CollectionViewSource.GetDefaultView(_videos);
             _videoView.Filter = MatchesCurrentFilter;
             VideosGrid.ItemsSource = _videoView;
+            ChannelIntroduction.Visibility = Visibility.Collapsed;
             RefreshFilter();
             ChannelText.Text = channelTitle;
 
