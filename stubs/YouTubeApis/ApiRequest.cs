@@ -21,6 +21,19 @@ public static class ApiEndpoint
         Environment.GetEnvironmentVariable(BaseUriVariable) is { Length: > 0 } uri ? uri.TrimEnd('/') + "/" : defaultUri;
 }
 
+/// <summary>
+/// A Google API service whose endpoint the base-URI setting can replace.
+/// </summary>
+public abstract class ApiService(BaseClientService.Initializer initializer, string name, string defaultBaseUri) : BaseClientService(initializer)
+{
+    public override string Name => name;
+    public override string BaseUri => BaseUriOverride ?? ApiEndpoint.BaseUri(defaultBaseUri);
+    public override string BasePath => "";
+    public override string BatchUri => BaseUri + "batch";
+    public override string BatchPath => "batch";
+    public override IList<string> Features => [];
+}
+
 public abstract class ApiRequest<TResponse> : ClientServiceRequest<TResponse>
 {
     private readonly string _restPath;

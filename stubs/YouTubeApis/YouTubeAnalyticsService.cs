@@ -7,18 +7,12 @@ using Google.Apis.YouTube.v3;
 
 namespace Google.Apis.YouTubeAnalytics.v2;
 
-public class YouTubeAnalyticsService : BaseClientService
+public class YouTubeAnalyticsService : ApiService
 {
-    public YouTubeAnalyticsService(Initializer initializer) : base(initializer) => Reports = new ReportsResource(this);
+    public YouTubeAnalyticsService(Initializer initializer) : base(initializer, "youtubeAnalytics", "https://youtubeanalytics.googleapis.com/") =>
+        Reports = new ReportsResource(this);
 
     public ReportsResource Reports { get; }
-
-    public override string Name => "youtubeAnalytics";
-    public override string BaseUri => BaseUriOverride ?? ApiEndpoint.BaseUri("https://youtubeanalytics.googleapis.com/");
-    public override string BasePath => "";
-    public override string BatchUri => BaseUri + "batch";
-    public override string BatchPath => "batch";
-    public override IList<string> Features => [];
 }
 
 public class ReportsResource(IClientService service)

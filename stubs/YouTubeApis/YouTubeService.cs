@@ -6,9 +6,9 @@ using Google.Apis.YouTube.v3.Data;
 
 namespace Google.Apis.YouTube.v3;
 
-public class YouTubeService : BaseClientService
+public class YouTubeService : ApiService
 {
-    public YouTubeService(Initializer initializer) : base(initializer)
+    public YouTubeService(Initializer initializer) : base(initializer, "youtube", "https://youtube.googleapis.com/")
     {
         Channels = new ChannelsResource(this);
         PlaylistItems = new PlaylistItemsResource(this);
@@ -23,24 +23,14 @@ public class YouTubeService : BaseClientService
     public ChannelsResource Channels { get; }
     public PlaylistItemsResource PlaylistItems { get; }
     public VideosResource Videos { get; }
-
-    public override string Name => "youtube";
-    public override string BaseUri => BaseUriOverride ?? ApiEndpoint.BaseUri("https://youtube.googleapis.com/");
-    public override string BasePath => "";
-    public override string BatchUri => BaseUri + "batch";
-    public override string BatchPath => "batch";
-    public override IList<string> Features => [];
 }
 
 public class ChannelsResource(IClientService service)
 {
     public ListRequest List(string part) => new(service) { Part = part };
 
-    public class ListRequest(IClientService service) : ApiRequest<ListResponse<Channel>>(service, "youtube/v3/channels")
+    public class ListRequest(IClientService service) : PartListRequest<Channel>(service, "youtube/v3/channels")
     {
-        [RequestParameter("part", RequestParameterType.Query)]
-        public string? Part { get; set; }
-
         [RequestParameter("mine", RequestParameterType.Query)]
         public bool? Mine { get; set; }
     }
@@ -50,11 +40,8 @@ public class PlaylistItemsResource(IClientService service)
 {
     public ListRequest List(string part) => new(service) { Part = part };
 
-    public class ListRequest(IClientService service) : ApiRequest<ListResponse<PlaylistItem>>(service, "youtube/v3/playlistItems")
+    public class ListRequest(IClientService service) : PartListRequest<PlaylistItem>(service, "youtube/v3/playlistItems")
     {
-        [RequestParameter("part", RequestParameterType.Query)]
-        public string? Part { get; set; }
-
         [RequestParameter("playlistId", RequestParameterType.Query)]
         public string? PlaylistId { get; set; }
 
@@ -70,13 +57,17 @@ public class VideosResource(IClientService service)
 {
     public ListRequest List(string part) => new(service) { Part = part };
 
-    public class ListRequest(IClientService service) : ApiRequest<ListResponse<Video>>(service, "youtube/v3/videos")
+    public class ListRequest(IClientService service) : PartListRequest<Video>(service, "youtube/v3/videos")
     {
-        [RequestParameter("part", RequestParameterType.Query)]
-        public string? Part { get; set; }
-
         /// <summary>Video ids joined by commas.</summary>
         [RequestParameter("id", RequestParameterType.Query)]
         public string? Id { get; set; }
     }
+}
+
+/// <summary>A list call of the Data API: the parts to return, and the matching items.</summary>
+public abstract class PartListRequest<T>(IClientService service, string restPath) : ApiRequest<ListResponse<T>>(service, restPath)
+{
+    [RequestParameter("part", RequestParameterType.Query)]
+    public string? Part { get; set; }
 }
