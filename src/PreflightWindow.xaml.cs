@@ -31,7 +31,10 @@ public partial class PreflightWindow : UserControl
     public PreflightWindow()
     {
         InitializeComponent();
-        Loaded += (_, _) => LoadState();
+        // The tab control raises Loaded again on every return to the Preflight tab; only the first
+        // one restores the saved briefing, so later returns keep what was entered since.
+        void RestoreOnce(object sender, RoutedEventArgs e) { Loaded -= RestoreOnce; LoadState(); }
+        Loaded += RestoreOnce;
     }
     private Window? HostWindow => Window.GetWindow(this);
     private void ChooseVideo_Click(object sender, RoutedEventArgs e)
@@ -849,7 +852,7 @@ Liefere auf Deutsch exakt diese Abschnitte:
 4. VISUELLE FILMANALYSE: Einstieg, Verständlichkeit, Dramaturgie, Tempo, Wiederholungen und sichtbare Schwachstellen. Verweise auf Positionen als Prozent der Filmlänge.
 5. KONKRETE ÄNDERUNGSLISTE: Erstelle einen ausführbaren Umbauplan. Gliedere zwingend in PRIORITÄT 1, PRIORITÄT 2, PRIORITÄT 3 und PRIORITÄT 4. Nummeriere jede Maßnahme als "1. Kurzer Aufgabenname". Schreibe unmittelbar darunter jeweils fünf eigene Zeilen: "Position: ...", "Änderung: ...", "Zweck: ...", "Zielwert: ..." und "Abnahme: ...". Positionen müssen als Prozent der Filmlänge und – soweit aus der Laufzeit ableitbar – als Zeitfenster angegeben werden. Nenne konkret, welche Szene verschoben, gekürzt, entfernt, vergrößert, beschriftet oder neu ergänzt werden soll. Zielwerte müssen messbar sein, zum Beispiel Hook innerhalb der ersten 5 Sekunden, Nutzenversprechen bis 15 %, CTA in den letzten 10 %, maximale Dauer eines unkommentierten Dashboardbildes oder lesbare Mindestanzahl gleichzeitiger UI-Elemente. Die Abnahme beschreibt eindeutig, woran der Nutzer erkennt, dass die Aufgabe erledigt ist.
 6. PROGNOSE: Stelle IST-Fassung und erwartete SOLL-Fassung nach Umsetzung der PRIORITÄT-1-Maßnahmen gegenüber. Nenne für Reichweite, Zuschauerbindung und Conversion-Chance jeweils eine begründete Bandbreite, Annahmen und Konfidenz. Keine Erfolgsgarantie.
-7. TITEL: fünf professionelle Titelvarianten ohne Clickbait.
+7. TITEL: fünf professionelle Titelvarianten ohne Clickbait. Schreibe danach eine eigene Zeile "Empfohlener Haupttitel" ohne weiteren Text und in die unmittelbar folgende Zeile nur den empfohlenen Haupttitel selbst.
 8. THUMBNAIL: drei konkrete Konzepte mit Motiv, kurzem Text, Komposition und Begründung. Falls ReachQ-Erstellung gewählt wurde, formuliere zusätzlich einen fertigen Bildgenerierungs-Prompt.
 9. MESSPLAN: Prüfpunkte nach 48 Stunden, 7 Tagen und 28 Tagen.
 10. MUSIC IMPACT: Beginne zwingend mit "Emotional-Fit-Score: X/100" und einer Konfidenz. Vergleiche kompositorische Absicht und erkannte Wirkung. Beurteile emotionale Verlaufskurve, musikalische Dynamik, Höhepunkte, Entlastungen, Sprache/Voice-over, mögliche Maskierung, Markenpassung und Handlungswirkung des Finales. Führe Bild und Ton auf gemeinsamer Zeitachse zusammen: Nenne passende Verstärkungen, unbeabsichtigte Widersprüche und bewusst wirksame Kontraste jeweils mit Prozentposition und Zeitcode. Gib konkrete musikalische oder schnittbezogene Korrekturen an. Bewerte nicht die künstlerische Qualität der Komposition, sondern die Wirkung der kreativen Entscheidungen auf Zielgruppe und strategisches Ziel.
