@@ -25,7 +25,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Loaded += (_, _) => ApplyDemoStatus();
+        // Saved projects show on the strip from the start; their videos resolve once connected.
+        Loaded += (_, _) => { ApplyDemoStatus(); RefreshProjectStrip(); };
     }
 
     private void ApplyDemoStatus()
@@ -622,6 +623,10 @@ public partial class MainWindow : Window
         AddTrackedProject(projects, previousProjects, "Abo-Effizienz skalieren", 3, efficiencyWinner);
         AddTrackedProject(projects, previousProjects, "Kanalbindung optimieren", 4, optimizationProject);
 
+        // A kept project is measured against its own stored video; the role's pick stands in only
+        // where that video is not in this fetch.
+        foreach (var project in projects)
+            project.CurrentVideo = allVideos.FirstOrDefault(video => video.Id == project.VideoId) ?? project.CurrentVideo;
         foreach (var project in projects.Where(project => project.ProjectKind == "Produktion" && !string.IsNullOrWhiteSpace(project.TargetVideoId)))
             project.TargetVideo = allVideos.FirstOrDefault(video => video.Id == project.TargetVideoId);
 
@@ -740,7 +745,8 @@ public partial class MainWindow : Window
         var old = previous.FirstOrDefault(project => project.Role == role);
         // A project loaded from disk with the same role is kept. Its VideoId, baseline and targets
         // stay as first saved, even if the video chosen for this role has changed since. Only
-        // Priority, ProjectKind and CurrentVideo are refreshed.
+        // Priority and ProjectKind are refreshed. CurrentVideo takes the role's pick here, and
+        // AppendTrackedProjects replaces it with the stored VideoId's video where the fetch has it.
         var project = old ?? CreateMarketingProject(role, priority, video);
         project.Priority = priority;
         // Priorities 1–2 are always production projects, and 3–4 are optimisation projects.
