@@ -471,7 +471,15 @@ public partial class MainWindow : Window
 
         // The UTF-8 BOM is written for the text export. The project JSON below is written without
         // one.
-        File.WriteAllText(dialog.FileName, report.ToString(), new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dialog.FileName, report.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, "Die Analyse konnte nicht gespeichert werden.\n\n" + ex.Message, "ReachQ – Export", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         StatusText.Text = $"Analyse mit {videos.Count:N0} Videos exportiert · {DateTime.Now:HH:mm}";
         MessageBox.Show(this, "Die ReachQ-Analyse wurde erfolgreich gespeichert.", "ReachQ", MessageBoxButton.OK, MessageBoxImage.Information);
     }
