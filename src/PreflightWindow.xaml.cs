@@ -684,6 +684,9 @@ public partial class PreflightWindow : UserControl
             if (!File.Exists(path) && _revision == 1 && File.Exists(GetLegacyResultPath())) path = GetLegacyResultPath();
             if (!File.Exists(path))
             {
+                // Nothing of another project's report stays to be shown or exported.
+                AnalysisOutputBox.Text = "Noch keine KI-Analyse vorhanden.";
+                _currentRequiredTasks.Clear();
                 ResultCockpit.Visibility = Visibility.Collapsed;
                 return;
             }
