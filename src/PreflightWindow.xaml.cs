@@ -356,10 +356,10 @@ public partial class PreflightWindow : UserControl
             : decision.Contains("ÜBERARBEIT", StringComparison.OrdinalIgnoreCase) || decision.Contains("STOPP", StringComparison.OrdinalIgnoreCase) ? System.Windows.Media.Color.FromRgb(105, 42, 42)
             : System.Windows.Media.Color.FromRgb(112, 78, 28));
         var corrections = Array.FindIndex(lines, line => line.StartsWith("PRIORITÄT 1", StringComparison.OrdinalIgnoreCase));
-        // Task parsing stops at the first line starting with "6." after the PRIORITÄT 1 header,
-        // which the prompt defines as the PROGNOSE section. If no such line exists, parsing runs
-        // to the end of the report.
-        var nextMajor = corrections >= 0 ? Array.FindIndex(lines, corrections + 1, line => line.StartsWith("6.", StringComparison.OrdinalIgnoreCase)) : -1;
+        // Task parsing stops at the section 6 heading after the PRIORITÄT 1 header, which the
+        // prompt defines as the PROGNOSE section; a task numbered 6 does not end it. If no such
+        // heading exists, parsing runs to the end of the report.
+        var nextMajor = corrections >= 0 ? Array.FindIndex(lines, corrections + 1, line => PreflightPdfExporter.IsSectionHeading(line, out var value) && value == 6) : -1;
         _currentRequiredTasks = [];
         if (corrections >= 0)
         {
@@ -450,20 +450,14 @@ public partial class PreflightWindow : UserControl
 
     private static string? ExtractNumberedSection(string[] lines, int number)
     {
-        // A section is found by the first line starting with "n.". For n = 1 this also matches
-        // "10." or "1.5" if they come first, because the match is a plain prefix match.
-        var start = Array.FindIndex(lines, line => line.StartsWith($"{number}.", StringComparison.OrdinalIgnoreCase));
+        // A section is found by its first heading with the number (see IsSectionHeading).
+        var start = Array.FindIndex(lines, line => PreflightPdfExporter.IsSectionHeading(line, out var value) && value == number);
         // When a section heading is missing, a German placeholder is returned instead of null, so
         // callers always get displayable text.
         if (start < 0) return "Für diesen Bereich enthält der Bericht keine separat erkennbare Auswertung.";
-        // The section ends at the next line whose number, with one or two digits before the first
-        // dot, is greater than n. Numbered task lines such as "1. …" inside section 5 therefore do
-        // not end it, and neither do smaller numbers.
-        var end = Array.FindIndex(lines, start + 1, line =>
-        {
-            var dot = line.IndexOf('.');
-            return dot > 0 && dot < 3 && int.TryParse(line[..dot], out var value) && value > number;
-        });
+        // The section ends at the next section heading with a greater number. Numbered task lines
+        // such as "6. …" inside section 5 therefore do not end it.
+        var end = Array.FindIndex(lines, start + 1, line => PreflightPdfExporter.IsSectionHeading(line, out var value) && value > number);
         if (end < 0) end = lines.Length;
         return string.Join(Environment.NewLine, lines[(start + 1)..end]).Trim();
     }

@@ -320,27 +320,34 @@ public static class PreflightPdfExporter
     private static string ExtractSection(string report, int number)
     {
         var lines = report.Replace("\r", "").Split('\n').Select(line => line.Trim()).ToArray();
-        // Only the first line starting with the number and a dot counts as the section start, so a
-        // numbered list item earlier in the report can be mistaken for a heading; a missing
+        // The first section heading with the number counts as the section start; a missing
         // section yields a fixed placeholder text instead of an empty string.
-        var start = Array.FindIndex(lines, line => line.StartsWith($"{number}.", StringComparison.OrdinalIgnoreCase));
+        var start = Array.FindIndex(lines, line => IsSectionHeading(line, out var value) && value == number);
         if (start < 0)
         {
             return "Dieser Bereich wurde im importierten Bericht nicht separat erkannt.";
         }
-        // The end is the first later line whose leading one- or two-digit number is higher than
-        // the requested one, so numbered list items inside a section (for example "1." under
-        // section 4) do not cut it short; a line such as "12." would end section 10 early only if
-        // it came after it.
-        var end = Array.FindIndex(lines, start + 1, line =>
-        {
-            var dot = line.IndexOf('.');
-            return dot > 0 && dot < 3 && int.TryParse(line[..dot], out var other) && other > number;
-        });
+        // The end is the first later section heading with a higher number, so numbered actions
+        // (for example "6. Hook kürzen" in section 5) and decimal figures do not cut it short.
+        var end = Array.FindIndex(lines, start + 1, line => IsSectionHeading(line, out var other) && other > number);
         if (end < 0) end = lines.Length;
         // The heading line itself is excluded, and lines were trimmed above, so indentation from
         // the report is lost.
         return string.Join(Environment.NewLine, lines[(start + 1)..end]).Trim();
+    }
+
+    /// <summary>
+    /// A section heading is a one- or two-digit number, ". " and upper-case text up to the first
+    /// colon or spaced dash, as the prompt writes them ("6. PROGNOSE: ..."); "6. Hook kürzen" and
+    /// "12.5 % Bindung" are none.
+    /// </summary>
+    internal static bool IsSectionHeading(string line, out int number)
+    {
+        number = 0;
+        var dot = line.IndexOf(". ", StringComparison.Ordinal);
+        if (dot is < 1 or > 2 || !int.TryParse(line[..dot], out number)) return false;
+        var heading = line[(dot + 2)..].Split([":", " – ", " - "], StringSplitOptions.None)[0];
+        return heading.Any(char.IsLetter) && heading.All(character => !char.IsLetter(character) || char.IsUpper(character));
     }
 
     /// <summary>

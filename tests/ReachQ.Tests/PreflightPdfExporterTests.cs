@@ -1,3 +1,6 @@
+using System.Text;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.Advanced;
 using PdfSharpCore.Pdf.IO;
 using ReachQ.Services;
 
@@ -23,12 +26,13 @@ public class PreflightPdfExporterTests
         Position: 90–100 %
         PRIORITÄT 2 – dringend
         1. Untertitel ergänzen
+        6. Endcard setzen
         6. PROGNOSE
         Reichweite: 800–1.500 Aufrufe.
         """;
 
     [Fact]
-    public void Export_WritesThePlanThenTheFullAnalysisOnAnotherPage()
+    public void Export_WritesEveryActionOfThePlanThenTheFullAnalysisOnAnotherPage()
     {
         var path = Path.Combine(TestProfile.DataFolder, "Korrekturplan.pdf");
 
@@ -37,5 +41,10 @@ public class PreflightPdfExporterTests
 
         using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         Assert.True(document.PageCount >= 2);
+        // Each action of the plan gets a checkbox cell, "[X]" or "[ ]"; a task numbered 6 is no
+        // section heading.
+        var text = string.Concat(document.Pages.Cast<PdfPage>().SelectMany(page => page.Contents.Elements)
+            .Select(item => Encoding.Latin1.GetString(((PdfDictionary)((PdfReference)item).Value).Stream.UnfilteredValue)));
+        Assert.Equal(4, text.Split(" Td ([").Length - 1);
     }
 }
