@@ -30,7 +30,7 @@ public static class AnalysisService
         var retentionThreshold = Math.Max(60, Percentile(retention, .70));
         var reactionThreshold = Percentile(reactions, .80);
 
-        int top = 0, repeat = 0, add = 0, converts = 0;
+        int top = 0, repeat = 0, needsAttention = 0, conversionWarnings = 0;
         // This loops over all clips, not just rated ones; zero-view clips get the "Keine Daten"
         // label and keep their conversion fields unchanged because of the continue.
         foreach (var v in videos)
@@ -67,15 +67,15 @@ public static class AnalysisService
             else if (highViews) { Set(v, v.ReachQScore, "Reichweitengewinner", "Gehört bei den Aufrufen zu den stärksten 20 % des Kanals."); top++; }
             else if (highRetention) { Set(v, v.ReachQScore, "Bindungsgewinner", "Zuschauer bleiben überdurchschnittlich lange dabei."); top++; }
             else if (v.Views >= 10 && v.ReactionRate >= reactionThreshold && v.ReactionRate > 0) { Set(v, v.ReachQScore, "Reaktionsstark", $"{v.ReactionRate:N1} % sichtbare Reaktionen je Aufruf."); top++; }
-            else if (v.Views >= 10 && v.AverageViewPercentage > 0 && v.AverageViewPercentage < 30) { Set(v, v.ReachQScore, "Handlungsbedarf", "Reichweite vorhanden, aber frühe Zuschauerverluste."); add++; }
+            else if (v.Views >= 10 && v.AverageViewPercentage > 0 && v.AverageViewPercentage < 30) { Set(v, v.ReachQScore, "Handlungsbedarf", "Reichweite vorhanden, aber frühe Zuschauerverluste."); needsAttention++; }
             else Set(v, v.ReachQScore, "Unauffällig", "Keine starke positive oder negative Abweichung.");
 
             // Order matters: an absolute loss of 3 or more is flagged before any rate check, and
-            // only the two warning branches add to converts.
+            // only the two warning branches count as conversion warnings.
             if (v.SubscriberBalance <= -3)
             {
                 SetConversion(v, "Abo-Warnsignal", $"{v.SubscriberBalance} Abonnenten · {v.SubscribersPerThousand:+0.00;-0.00;0.00} je 1.000 Aufrufe.");
-                converts++;
+                conversionWarnings++;
             }
             else if (v.SubscriberBalance >= 3 && v.SubscribersPerThousand >= 2)
             {
@@ -92,7 +92,7 @@ public static class AnalysisService
             else if (v.Views >= 100 && v.SubscribersPerThousand <= -1)
             {
                 SetConversion(v, "Abo-Warnsignal", $"{v.SubscribersPerThousand:+0.00;-0.00;0.00} Abonnenten je 1.000 Aufrufe.");
-                converts++;
+                conversionWarnings++;
             }
             else if (highViews && v.SubscriberBalance == 0)
             {
@@ -107,7 +107,7 @@ public static class AnalysisService
                 SetConversion(v, "Abo-neutral", "Keine auffällige positive oder negative Abo-Wirkung.");
             }
         }
-        return new AnalysisSummary(top, repeat, add, converts);
+        return new AnalysisSummary(top, repeat, needsAttention, conversionWarnings);
     }
 
     private static void Set(VideoMetric video, int score, string assessment, string finding)
