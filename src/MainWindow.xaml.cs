@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             var progress = new Progress<string>(text => StatusText.Text = text);
             // Progress<T> created on the UI thread posts its updates back to that thread, so
             // StatusText can be set directly.
-            var (channelTitle, channelProfile, videos) = await _youtube.ConnectAsync(credentialPath, progress);
+            var (channelTitle, channelId, videos) = await _youtube.ConnectAsync(credentialPath, progress);
             var summary = AnalysisService.Analyze(videos);
             _videos = videos;
             EmbeddedCommunityPosts.SetVideos(videos);
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
             // Sums are taken as decimal so that adding many ulong view counts can't overflow.
             ViewsText.Text = videos.Sum(x => (decimal)x.Views).ToString("N0", CultureInfo.CurrentCulture);
             ReactionsText.Text = videos.Sum(x => (decimal)x.Likes + x.Comments).ToString("N0", CultureInfo.CurrentCulture);
-            WatchTimeText.Text = (videos.Sum(x => x.WatchMinutes / 60.0)).ToString("N1", CultureInfo.CurrentCulture) + " h";
+            WatchTimeText.Text = videos.Sum(x => x.WatchMinutes / 60.0).ToString("N1", CultureInfo.CurrentCulture) + " h";
             StatusText.Text = $"{videos.Count:N0} Videos bewertet · {summary.Winners} Gewinner · {summary.RepeatSignals} Wiederholungssignale · {summary.NeedsAttention} mit Handlungsbedarf · {summary.ConversionWarnings} Abo-Warnsignale · {DateTime.Now:HH:mm}";
             RefreshProjectStrip();
         }
@@ -492,7 +492,7 @@ public partial class MainWindow : Window
         UpdateProjectCard(projects.FirstOrDefault(project => project.Priority == 4), ProjectP4Title, ProjectP4Status);
     }
 
-    private void UpdateProjectCard(MarketingProjectState? project, System.Windows.Controls.TextBlock title, System.Windows.Controls.TextBlock status)
+    private void UpdateProjectCard(MarketingProjectState? project, TextBlock title, TextBlock status)
     {
         if (project is null)
         {
