@@ -126,7 +126,8 @@ public partial class PreflightWindow : UserControl
             AnalysisStatusText.Text = "Hybridanalyse abgeschlossen · Ergebnis lokal gespeichert.";
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ReachQ");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "preflight-analysis.txt"), result);            Directory.CreateDirectory(GetResultsFolder());
+            File.WriteAllText(Path.Combine(folder, "preflight-analysis.txt"), result);
+            Directory.CreateDirectory(GetResultsFolder());
             // The result file name includes the project name and the two-digit version, so it must
             // be written while the name box still holds the analysed project.
             File.WriteAllText(GetResultPath(), result);
@@ -280,12 +281,10 @@ public partial class PreflightWindow : UserControl
             var text = File.ReadAllText(dialog.FileName);
             if (string.IsNullOrWhiteSpace(text)) throw new InvalidOperationException("Die gewählte Ergebnisdatei ist leer.");
             AnalysisOutputBox.Text = text;
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ReachQ", "Preflight-Ergebnisse");
-            Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(GetResultsFolder());
             // The imported report is stored under the current version, replacing any earlier
             // report for the same version.
-            var target = GetResultPath();
-            File.WriteAllText(target, text);
+            File.WriteAllText(GetResultPath(), text);
             PopulateResultCockpit(text);
             AnalysisStatusText.Text = $"KI-Ergebnis für Version {_revision} importiert und dem Preflight-Projekt zugeordnet.";
             MessageBox.Show(HostWindow, "Das KI-Ergebnis wurde importiert und dauerhaft dem Projekt zugeordnet.", "ReachQ Preflight", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -492,7 +491,7 @@ public partial class PreflightWindow : UserControl
         if (PlatformCardsPanel.Children.Count == 0) PlatformCardsPanel.Children.Add(CreateResultCard("PLATTFORMWEICHE", CleanSection(section), 760));
     }
 
-    private void PopulateNarrativeCards(System.Windows.Controls.Panel panel, string? section, string fallbackTitle)
+    private void PopulateNarrativeCards(Panel panel, string? section, string fallbackTitle)
     {
         panel.Children.Clear();
         // Sections with blank-line-separated paragraphs become one card per paragraph. If there is
@@ -538,12 +537,12 @@ public partial class PreflightWindow : UserControl
         return result;
     }
 
-    private System.Windows.Controls.Border CreateResultCard(string title, string body, double width = double.NaN)
+    private Border CreateResultCard(string title, string body, double width = double.NaN)
     {
-        var content = new System.Windows.Controls.StackPanel();
+        var content = new StackPanel();
         content.Children.Add(new TextBlock { Text = title, Foreground = (System.Windows.Media.Brush)FindResource("Accent"), FontWeight = FontWeights.Bold, FontSize = 13 });
         content.Children.Add(new TextBlock { Text = CleanSection(body), Foreground = (System.Windows.Media.Brush)FindResource("Text"), TextWrapping = TextWrapping.Wrap, FontSize = 14, LineHeight = 22, Margin = new Thickness(0, 9, 0, 0) });
-        var border = new System.Windows.Controls.Border
+        var border = new Border
         {
             Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(24, 34, 45)),
             BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(52, 66, 83)),
@@ -603,7 +602,7 @@ public partial class PreflightWindow : UserControl
     /// PopulateResultCockpit. Priority caption TextBlocks are ignored, and changing that structure
     /// breaks progress counting and saving.
     /// </summary>
-    private IEnumerable<CheckBox> TaskCheckBoxes() => ResultTasksPanel.Children.OfType<System.Windows.Controls.Border>().SelectMany(border => border.Child as System.Windows.Controls.StackPanel is { } panel ? panel.Children.OfType<CheckBox>() : Array.Empty<CheckBox>());
+    private IEnumerable<CheckBox> TaskCheckBoxes() => ResultTasksPanel.Children.OfType<Border>().SelectMany(border => border.Child as StackPanel is { } panel ? panel.Children.OfType<CheckBox>() : Array.Empty<CheckBox>());
 
     private HashSet<string> LoadCompletedTasks()
     {
@@ -899,11 +898,11 @@ Liefere auf Deutsch exakt diese Abschnitte:
         if (state.NeedShortVersion) { linkedin += 1; instagram += 3; tiktok += 3; }
         // OrderByDescending is stable, so on a tie the earlier entry in this array wins. YouTube
         // therefore wins a tie with LinkedIn.
-        var ranked = new[] { ("YouTube", youtube), ("LinkedIn", linkedin), ("Website/Landingpage", website), ("Instagram/Reels", instagram), ("TikTok", tiktok) }.OrderByDescending(x => x.Item2).ToArray();
+        var ranked = new (string Platform, int Score)[] { ("YouTube", youtube), ("LinkedIn", linkedin), ("Website/Landingpage", website), ("Instagram/Reels", instagram), ("TikTok", tiktok) }.OrderByDescending(x => x.Score).ToArray();
         var main = ranked[0];
         // The secondary platform is the highest-ranked other entry with a positive score. When
         // none exists, the default tuple has score 0 and is not shown.
-        var second = ranked.FirstOrDefault(x => x.Item1 != main.Item1 && x.Item2 > 0);
+        var second = ranked.FirstOrDefault(x => x.Platform != main.Platform && x.Score > 0);
         // The blockers hold every missing field plus rights, thumbnail and description. FinalCut
         // only decides which of the two ready texts is shown.
         var blockers = new List<string>(missing);
@@ -913,7 +912,7 @@ Liefere auf Deutsch exakt diese Abschnitte:
         DecisionText.Text = blockers.Count == 0
             ? (state.FinalCut ? "ANALYSEBEREIT – NOCH NICHT FREIGEGEBEN" : "NICHT ANALYSEBEREIT: SCHNITT FINALISIEREN")
             : "BRIEFING / MATERIAL UNVOLLSTÄNDIG";
-        PlatformText.Text = main.Item2 == 0 ? "Noch keine belastbare Plattformempfehlung." : $"Hauptplattform: {main.Item1} ({main.Item2} Fit-Punkte)" + (second.Item2 > 0 ? $" · Ergänzend: {second.Item1} ({second.Item2})" : "");
+        PlatformText.Text = main.Score == 0 ? "Noch keine belastbare Plattformempfehlung." : $"Hauptplattform: {main.Platform} ({main.Score} Fit-Punkte)" + (second.Score > 0 ? $" · Ergänzend: {second.Platform} ({second.Score})" : "");
         var reasons = new List<string>();
         if (state.AudienceB2B || state.AudienceExperts) reasons.Add("Fach- bzw. Entscheiderzielgruppe stärkt LinkedIn");
         if (state.ActiveSearch) reasons.Add("aktive Themensuche stärkt YouTube");
