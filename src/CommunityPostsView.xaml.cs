@@ -46,7 +46,7 @@ public sealed class CommunityPostRecord
     public string CampaignCode => "ytpost_" + Id.ToString("N")[..8];
 }
 
-public partial class CommunityPostsView : System.Windows.Controls.UserControl
+public partial class CommunityPostsView : UserControl
 {
     public ObservableCollection<CommunityPostRecord> Posts { get; } = new();
     private readonly ObservableCollection<VideoChoice> _videoChoices = new();
@@ -185,7 +185,7 @@ public partial class CommunityPostsView : System.Windows.Controls.UserControl
         if (PostsGrid.SelectedItem is CommunityPostRecord post) FindingText.Text = Describe(post);
     }
 
-    private void PostsGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void PostsGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (PostsGrid.SelectedItem is not CommunityPostRecord post) return;
         TitleInput.Text = post.Title;
@@ -207,7 +207,7 @@ public partial class CommunityPostsView : System.Windows.Controls.UserControl
         RefreshFinding();
     }
 
-    private void New_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void New_Click(object sender, RoutedEventArgs e)
     {
         // Clearing the selection makes the next save create a new Id instead of overwriting the
         // previous entry.
@@ -217,7 +217,7 @@ public partial class CommunityPostsView : System.Windows.Controls.UserControl
         TitleInput.Focus();
     }
 
-    private void Delete_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Delete_Click(object sender, RoutedEventArgs e)
     {
         if (PostsGrid.SelectedItem is not CommunityPostRecord post) return;
         if (!ReachQ.Services.TrialService.RequireActive(Window.GetWindow(this), "YouTube-Beitrag löschen")) return;
@@ -235,7 +235,7 @@ public partial class CommunityPostsView : System.Windows.Controls.UserControl
         catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), "Löschen konnte nicht gespeichert werden: " + ex.Message, "ReachQ – Beiträge", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
-    private void OpenPost_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void OpenPost_Click(object sender, RoutedEventArgs e)
     {
         // Stored URLs are checked again before launching, since the JSON file can be edited
         // outside the form.
@@ -244,13 +244,13 @@ public partial class CommunityPostsView : System.Windows.Controls.UserControl
         catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "ReachQ – Beitrag öffnen"); }
     }
 
-    private void OpenStudio_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void OpenStudio_Click(object sender, RoutedEventArgs e)
     {
         try { Process.Start(new ProcessStartInfo("https://studio.youtube.com/") { UseShellExecute = true }); }
         catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "ReachQ – YouTube Studio"); }
     }
 
-    private void CopyShopQLink_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void CopyShopQLink_Click(object sender, RoutedEventArgs e)
     {
         if (PostsGrid.SelectedItem is not CommunityPostRecord post)
         {
